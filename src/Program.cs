@@ -354,7 +354,7 @@ namespace AcBlockIndexPipeline
 
             var uri = new Uri(wsHost);
 
-            var client = new ClientWebSocket();
+            using var client = new ClientWebSocket();
             await client.ConnectAsync(uri, CancellationToken.None);
 
             var blockExportWorkItem = new BlockExport_WorkItem(bUseCRX, ApiKey, dwgFile, dwgMetaDataFolder);
@@ -399,7 +399,7 @@ namespace AcBlockIndexPipeline
 
             var uri = new Uri(wsHost);
 
-            var client = new ClientWebSocket();
+            using var client = new ClientWebSocket();
             await client.ConnectAsync(uri, CancellationToken.None);
 
             var encodeBlockWorkItems = new Dictionary<string, WorkItem>();
@@ -441,7 +441,7 @@ namespace AcBlockIndexPipeline
 
             var uri = new Uri(wsHost);
 
-            var client = new ClientWebSocket();
+            using var client = new ClientWebSocket();
             await client.ConnectAsync(uri, CancellationToken.None);
 
             var encodeBlockWorkItems = new Dictionary<string, WorkItem>();
@@ -549,8 +549,8 @@ namespace AcBlockIndexPipeline
 
         /// <summary>
         /// Keys that start with '*' take the block's own handle; all other keys are used as the
-        /// handle. The dictionary is shared across blocks, so a later block with the same key
-        /// replaces an earlier one.
+        /// handle. The dictionary is shared across blocks and keyed by handle, so a later
+        /// representation with the same handle replaces an earlier one.
         /// </summary>
         private static void GetBlockRepresentationsFromBlock(string folderPath, string blockName, Dictionary<string, object> blockValue, Dictionary<string, BlockRepresentationData> blocks)
         {
@@ -563,7 +563,7 @@ namespace AcBlockIndexPipeline
                 // The SVG path in result.json is resolved relative to the metadata folder and
                 // stored as an absolute path.
                 var blockRepr = new BlockRepresentationData() { BlockName = blockName, Code = (represents["code"] as string), Handle = hdl, Tags = tags, Params = (represents["params"] as IEnumerable<object>)?.Select(p => p?.ToString()).ToList(), Svg = Path.GetFullPath(Path.Join(folderPath, (represents["svg"] as string))) };
-                blocks[kvp.Key] = blockRepr;
+                blocks[hdl] = blockRepr;
             }
         }
 
@@ -654,7 +654,7 @@ namespace AcBlockIndexPipeline
                         {
                             // A report URL is only looked for on final outcomes. In every other
                             // case reportFile stays empty, and copyReportFile then does nothing.
-                            var reportUrlPattern = @".*,""reportUrl"":""(?<reportUrl>.+)"",.*";
+                            var reportUrlPattern = @".*,""reportUrl"":""(?<reportUrl>.+?)"",.*";
                             reportFile = Regex.Match(received_msg, reportUrlPattern, RegexOptions.IgnoreCase).Groups["reportUrl"].Value;
                         }
 

@@ -1,3 +1,4 @@
+using System.Formats.Cbor;
 using System.Security.Cryptography;
 using System.Text;
 using AcBlockIndexPipeline;
@@ -77,7 +78,8 @@ namespace AcBlockIndexPipeline.Tests
             {
                 Assert.True(File.Exists(Meta(drawing, "result.json")));
                 Assert.True(File.Exists(Meta(drawing, Path.GetFileName(drawing) + ".svg")));
-                Assert.True(File.Exists(Meta(drawing, "encode.cbor")));
+                // The drawing and its one block both use the "*" key: each keeps its representation.
+                Assert.Equal(2, new CborReader(File.ReadAllBytes(Meta(drawing, "encode.cbor"))).ReadStartArray());
             }
             Assert.Equal(new[] { Meta(b, ""), Meta(c, "") },
                 Directory.GetDirectories(Path.Combine(root, "lib", ".blocksMetadata", "v1")).Order());
@@ -92,7 +94,7 @@ namespace AcBlockIndexPipeline.Tests
             var output = Run(drawings, config =>
             {
                 config.Mode = IndexMode.BatchIncremental;
-                config.EncodeBatchSize = 2;
+                config.EncodeBatchSize = 4;
                 config.CRXExporter = true;
             }, "-v");
 

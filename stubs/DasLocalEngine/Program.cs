@@ -1,8 +1,9 @@
 // Plain stand-in for the exporter and encoder engines, which are a CAD system's and can't be had
 // here. One program serves both roles on ws://127.0.0.1:PORT/: it reads one work item per
 // connection and answers with Status messages. Export checks the drawing signature and writes
-// result.json (the drawing as its one representation, no geometry read) and a blank SVG; encode
-// writes the representations' handles and codes as CBOR. Each work item gets a report file.
+// result.json (the drawing, and a block for each word of its text after the signature, no
+// geometry read) and a blank SVG; encode writes the representations' handles and codes as CBOR.
+// Each work item gets a report file.
 using System.Formats.Cbor;
 using System.Net;
 using System.Net.WebSockets;
@@ -114,7 +115,14 @@ namespace DasLocalEngine
             var name = Path.GetFileName(dwgFile);
             var svg = name + ".svg";
             File.WriteAllText(Path.Combine(outputFolder, svg), "<svg xmlns=\"http://www.w3.org/2000/svg\"/>");
+            // The key "*" stands for the block's own handle.
             var representation = new JObject { ["code"] = signature, ["params"] = new JArray(), ["svg"] = svg };
+            var blocks = new JObject();
+            var words = Encoding.ASCII.GetString(content).Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToList();
+            for (var i = 0; i < words.Count; i++)
+            {
+                blocks[words[i]] = new JObject { ["handle"] = (i + 1).ToString("X"), ["tags"] = new JArray(), ["represents"] = new JObject { ["*"] = representation } };
+            }
             var result = new JObject
             {
                 ["Header"] = new JObject
@@ -122,9 +130,9 @@ namespace DasLocalEngine
                     ["Checksum"] = checksum,
                     ["handle"] = checksum.Substring(0, 8),
                     ["tags"] = new JArray(Path.GetFileNameWithoutExtension(name)),
-                    ["represents"] = new JObject { ["*" + name] = representation }
+                    ["represents"] = new JObject { ["*"] = representation }
                 },
-                ["Blocks"] = new JObject()
+                ["Blocks"] = blocks
             };
             File.WriteAllText(Path.Combine(outputFolder, "result.json"), result.ToString());
             report.AppendLine($"wrote: result.json and {svg} in {outputFolder}");
