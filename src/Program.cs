@@ -146,10 +146,8 @@ namespace AcBlockIndexPipeline
                 using (var jsonDoc = JsonDocument.Parse(File.ReadAllText(resultJsonFile)))
                 {
                     var checkSumElement = jsonDoc.RootElement.GetProperty("Header").GetProperty("Checksum");
-                    {
-                        var checkSum = Utils.SHA1Hash(dwgFile);
-                        return checkSumElement.GetString() == checkSum;
-                    }
+                    var checkSum = Utils.SHA1Hash(dwgFile);
+                    return checkSumElement.GetString() == checkSum;
                 }
             }
             catch (Exception e)
