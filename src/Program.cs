@@ -279,7 +279,7 @@ namespace AcBlockIndexPipeline
                     if ( reprCount >= config.EncodeBatchSize )
                     {
                         await BlockEncoder(opts.EngineFolder, config.DasLocal.Encoder, fileReprList, opts.ReportFolder);
-                        Logger.Instance.Log("Output: " + string.Join(",", fileReprList.Select(i => i.DrawingPath).ToList()));
+                        Logger.Instance.Log("Output: " + string.Join(",", fileReprList.Select(i => i.DrawingPath)));
                         fileReprList.Clear();
                         reprCount = 0;
                     }
@@ -292,7 +292,7 @@ namespace AcBlockIndexPipeline
                 if (fileReprList.Count > 0)
                 {
                     await BlockEncoder(opts.EngineFolder, config.DasLocal.Encoder, fileReprList, opts.ReportFolder);
-                    Logger.Instance.Log("Remain: " + string.Join(",", fileReprList.Select(i => i.DrawingPath).ToList()));
+                    Logger.Instance.Log("Remain: " + string.Join(",", fileReprList.Select(i => i.DrawingPath)));
                 }
                 
                 // Awaited last so that any exception from the producer surfaces after the queued
@@ -323,7 +323,7 @@ namespace AcBlockIndexPipeline
                     }
                     catch (Exception e)
                     {
-                        System.Console.WriteLine($"extract {file} failed ({e.Message})");
+                        Console.WriteLine($"extract {file} failed ({e.Message})");
                         return Task.CompletedTask;
                     }
                 }));
@@ -424,7 +424,7 @@ namespace AcBlockIndexPipeline
             });
 
             Logger.Instance.Log("EncodeBlocks Done: " +
-                                string.Join(",", fileReprList.Select(i => i.DrawingPath).ToArray()));
+                                string.Join(",", fileReprList.Select(i => i.DrawingPath)));
         }
 
         /// <summary>
